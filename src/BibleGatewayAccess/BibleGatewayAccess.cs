@@ -546,7 +546,7 @@ namespace BibleGatewayAccess
                 writer = XmlWriter.Create(stream1);
                 xTransform.Transform(reader, null, writer);
 
-                stream1.Position = 1;
+                stream1.Position = 0;
 
                 // Return Final XML of page
                 var html = new StreamReader(stream1).ReadToEnd();
