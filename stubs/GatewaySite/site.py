@@ -8,12 +8,18 @@ scripts, a header and nav, svg icons and a footer around the page's own content.
 import html
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import quote
 
-# The versions the site holds: language, name, abbreviation and the slug of the version's page.
+# The books each language's versions hold: testament, name and number of chapters.
+ENGLISH_BOOKS = [("ot", "Genesis", 50), ("ot", "Psalms", 150), ("nt", "John", 21)]
+SPANISH_BOOKS = [("ot", "Génesis", 50), ("ot", "Salmos", 150), ("nt", "Juan", 21)]
+
+# The versions the site holds: language, name, abbreviation, the slug of the version's page and
+# its books.
 VERSIONS = [
-    ("English (EN)", "King James Version", "KJV", "King-James-Version-KJV-Bible"),
-    ("English (EN)", "World English Bible", "WEB", "World-English-Bible-WEB"),
-    ("Español (ES)", "Reina-Valera 1909", "RVR1909", "Reina-Valera-1909-RVR1909-Biblia"),
+    ("English (EN)", "King James Version", "KJV", "King-James-Version-KJV-Bible", ENGLISH_BOOKS),
+    ("English (EN)", "World English Bible", "WEB", "World-English-Bible-WEB", ENGLISH_BOOKS),
+    ("Español (ES)", "Reina-Valera 1909", "RVR1909", "Reina-Valera-1909-RVR1909-Biblia", SPANISH_BOOKS),
 ]
 
 ICON = ('<svg class="icon" aria-hidden="true" viewBox="0 0 24 24">'
@@ -39,6 +45,7 @@ def page(title, content):
 <svg xmlns="http://www.w3.org/2000/svg" style="display: none">
   <symbol id="icon-search" viewBox="0 0 24 24"><path d="M10 2a8 8 0 1 0 5 14l5 5 1-1-5-5A8 8 0 0 0 10 2z"/></symbol>
   <symbol id="icon-audio" viewBox="0 0 24 24"><path d="M3 9v6h4l5 5V4L7 9H3z"/></symbol>
+  <symbol id="icon-chevron" viewBox="0 0 24 24"><path d="M8 5l7 7-7 7"/></symbol>
 </svg>
 <header class="site-header">
   <div class="logo"><a href="/">Bible Gateway</a></div>
@@ -70,7 +77,7 @@ def page(title, content):
 
 def versions_page():
     rows, language = [], None
-    for lang, name, abbreviation, slug in VERSIONS:
+    for lang, name, abbreviation, slug, books in VERSIONS:
         if lang != language:
             language = lang
             rows.append(f'<tr class="language-row"><td colspan="2"><h4 class="lang">&#8212;{html.escape(lang)}&#8212;</h4></td></tr>')
@@ -85,13 +92,34 @@ def versions_page():
 </table>""")
 
 
+def books_page(name, abbreviation, books):
+    rows = []
+    for testament, book, chapters in books:
+        links = "".join(f'<a href="/passage/?search={quote(f"{book} {n}")}&amp;version={abbreviation}" title="{book} {n}">{n}</a>'
+                        for n in range(1, chapters + 1))
+        rows.append(f"""<tr class="{testament}-book">
+  <td class="toggle-collapse2 book-name">{ICON.format("chevron")}{html.escape(book)}<span class="num-chapters">{chapters}</span></td>
+  <td class="chapters collapse2">{links}</td>
+</tr>""")
+    body = "\n".join(rows)
+    return page(f"{name} ({abbreviation})", f"""<h1 class="version-title">{html.escape(name)} ({abbreviation})</h1>
+<p class="version-info"><a href="/versions/">All versions</a></p>
+<table class="chapterlinks">
+{body}
+</table>""")
+
+
 class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         path = self.path.split("?", 1)[0]
         if path == "/versions/":
             self.answer(200, versions_page())
-        else:
-            self.answer(404, page("Page not found", "<h1>Page not found</h1>"))
+            return
+        for lang, name, abbreviation, slug, books in VERSIONS:
+            if path == f"/versions/{slug}/":
+                self.answer(200, books_page(name, abbreviation, books))
+                return
+        self.answer(404, page("Page not found", "<h1>Page not found</h1>"))
 
     def answer(self, status, text):
         body = text.encode("utf-8")
