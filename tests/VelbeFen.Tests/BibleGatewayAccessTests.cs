@@ -27,6 +27,13 @@ namespace VelbeFen.Tests
             return versions.Single(v => (string)v.Attribute("abbreviation") == abbreviation).Attribute("url").Value;
         }
 
+        private string ChapterURL(string abbreviation, string book, int chapter)
+        {
+            var books = XDocument.Parse(gateway.RetrieveBookChapterListV4(baseURL, VersionURL(abbreviation), "4")).Root.Elements("book");
+            var chapters = books.Single(b => (string)b.Attribute("name") == book).Elements("chapter");
+            return chapters.ElementAt(chapter - 1).Attribute("url").Value;
+        }
+
         [Fact]
         public void RetrieveVersionsV4ListsEachVersionWithItsLanguage()
         {
@@ -54,6 +61,30 @@ namespace VelbeFen.Tests
             var chapter = books[2].Elements("chapter").ElementAt(2);
             Assert.Equal("3", chapter.Attribute("number").Value);
             Assert.Equal("/passage/?search=John%203&version=WEB", chapter.Attribute("url").Value);
+        }
+
+        [Fact]
+        public void RetrieveVersesV4GivesTheVersesOfTheChapterWithoutMarkers()
+        {
+            string xml = gateway.RetrieveVersesV4(baseURL, ChapterURL("KJV", "Genesis", 1), "4");
+
+            var verses = XDocument.Parse(xml).Root.Elements("verse").ToList();
+            Assert.Equal(new[] { "1", "2", "3", "4", "5" }, verses.Select(v => v.Attribute("number").Value));
+            Assert.Equal("In the beginning God created the heaven and the earth.", verses[0].Value);
+            Assert.Equal("And the earth was without form, and void; and darkness was upon the face of the deep. And the Spirit of God moved upon the face of the waters.", verses[1].Value);
+            Assert.Equal("And God said, Let there be light: and there was light.", verses[2].Value);
+
+            // A chapter that the site does not hold gives no verses.
+            Assert.Empty(XDocument.Parse(gateway.RetrieveVersesV4(baseURL, ChapterURL("KJV", "Genesis", 2), "4")).Root.Elements());
+        }
+
+        [Fact]
+        public void RetrieveVersesV4KeepsTheLineBreaksAndIndentsOfPoetry()
+        {
+            string xml = gateway.RetrieveVersesV4(baseURL, ChapterURL("WEB", "Psalms", 23), "4");
+
+            Assert.Contains("<verse number=\"1\">Yahweh is my shepherd;\r\n\tI shall lack nothing.</verse>", xml);
+            Assert.Contains("<verse number=\"3\">He restores my soul.\r\nHe guides me in the paths of righteousness for his name’s sake.</verse>", xml);
         }
     }
 }
