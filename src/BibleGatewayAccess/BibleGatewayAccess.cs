@@ -759,8 +759,8 @@ namespace BibleGatewayAccess
             var baseDirectory = "/ns0:html/ns0:body[1]/ns0:div[6]/ns0:div[1]/ns0:div[1]/ns0:div[1]/ns0:div[1]/ns0:div[1]/ns0:div[4]/ns0:table[1]/ns0:tr[1]/ns0:td[1]/ns0:div[2]/ns0:div[1]";
             var xTransform = VerseTransform;
 
-            // The method name here only names the debug dump files.
-            var retValue = TransformXMLPage(html, xTransform, baseDirectory, "RetrieveVersess");
+            // The method name names the debug dump files, as it does for GetHTMLPage above.
+            var retValue = TransformXMLPage(html, xTransform, baseDirectory, "RetrieveVerses");
             return retValue;
         }
 

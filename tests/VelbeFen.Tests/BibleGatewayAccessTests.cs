@@ -1,7 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
+using System.Xml.Xsl;
 
 using BibleGatewayAccess;
+using GatewayClient;
 using Xunit;
 
 namespace VelbeFen.Tests
@@ -13,6 +19,11 @@ namespace VelbeFen.Tests
     [Collection("Gateway site")]
     public class BibleGatewayAccessTests
     {
+        // The library keeps the last callback for later calls, so it lives as long as the tests.
+        private static readonly List<string> calledBack = new List<string>();
+        private static readonly NativeXMLRetrievedCallback callback = page => calledBack.Add(page);
+        private static readonly int callbackPtr = NativeCallback.Address(callback);
+
         private readonly string baseURL;
         private readonly IBibleGatewayAccess gateway = new BibleGatewayAccess.BibleGatewayAccess();
 
@@ -85,6 +96,86 @@ namespace VelbeFen.Tests
 
             Assert.Contains("<verse number=\"1\">Yahweh is my shepherd;\r\n\tI shall lack nothing.</verse>", xml);
             Assert.Contains("<verse number=\"3\">He restores my soul.\r\nHe guides me in the paths of righteousness for his name’s sake.</verse>", xml);
+        }
+
+        [Fact]
+        public void CBV4CallsPostTheCleanedPageToTheCallbackAndReturnWhatTheirTwinsReturn()
+        {
+            string versionURL = VersionURL("KJV"), chapterURL = ChapterURL("KJV", "Psalms", 23);
+            var calls = new (Func<string> V4, Func<string> CBV4, string PageClass)[]
+            {
+                (() => gateway.RetrieveVersionsV4(baseURL, "/versions/", "4"), () => gateway.RetrieveVersionsCBV4(baseURL, "/versions/", "4", callbackPtr), "info-table"),
+                (() => gateway.RetrieveBookChapterListV4(baseURL, versionURL, "4"), () => gateway.RetrieveBookChapterListCBV4(baseURL, versionURL, "4", callbackPtr), "chapterlinks"),
+                (() => gateway.RetrieveVersesV4(baseURL, chapterURL, "4"), () => gateway.RetrieveVersesCBV4(baseURL, chapterURL, "4", callbackPtr), "passage-text"),
+            };
+            foreach (var call in calls)
+            {
+                string expected = call.V4();
+                calledBack.Clear();
+
+                Assert.Equal(expected, call.CBV4());
+                string page = Assert.Single(calledBack);
+                Assert.Contains("xmlns=\"http://www.w3.org/1999/xhtml\"", page);
+                Assert.Contains("class=\"" + call.PageClass + "\"", page);
+            }
+        }
+
+        [Fact]
+        public void InitialiseTrueLeavesTheDumpsOfACallNamedAfterTheMethod()
+        {
+            string chapterURL = ChapterURL("KJV", "Genesis", 1);
+            string directory = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string previous = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(directory);
+            Directory.SetCurrentDirectory(directory);
+            string xml;
+            try
+            {
+                gateway.Initialise(true);
+                xml = gateway.RetrieveVersesV4(baseURL, chapterURL, "4");
+            }
+            finally
+            {
+                gateway.Initialise(false);
+                Directory.SetCurrentDirectory(previous);
+            }
+
+            Assert.Equal(new[] { "RetrieveVersesOutput.xml", "RetrieveVersesPreTidyHTML.html", "RetrieveVersesPreXMLTransform.xml", "RetrieveVersesRawHTML.html" },
+                Directory.GetFiles(directory).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+            Assert.Equal(xml, File.ReadAllText(Path.Combine(directory, "RetrieveVersesOutput.xml")));
+            Directory.Delete(directory, true);
+        }
+
+        [Fact]
+        public void TheThreeStylesheetsComeBack()
+        {
+            var stylesheets = new[] { gateway.GetVersionTransformXML(), gateway.GetChapterTransformXML(), gateway.GetVerseTransformXML() };
+            var roots = new[] { "<versions>", "<books>", "<verses>" };
+            for (int i = 0; i < stylesheets.Length; i++)
+            {
+                new XslCompiledTransform().Load(XmlReader.Create(new StringReader(stylesheets[i])));
+                Assert.Contains(roots[i], stylesheets[i]);
+            }
+        }
+
+        [Fact]
+        public void TheNonV4EntryPointsReturnOnlyTheDeclaration()
+        {
+            Assert.All(new[]
+            {
+                gateway.RetrieveVersions(baseURL, "/versions/", "4"),
+                gateway.RetrieveVersionsCB(baseURL, "/versions/", "4", callbackPtr),
+                gateway.RetrieveBookChapterList(baseURL, "/versions/King-James-Version-KJV-Bible/", "4"),
+                gateway.RetrieveBookChapterListCB(baseURL, "/versions/King-James-Version-KJV-Bible/", "4", callbackPtr),
+                gateway.RetrieveVerses(baseURL, "/passage/?search=Genesis%201&version=KJV", "4"),
+                gateway.RetrieveVersesCB(baseURL, "/passage/?search=Genesis%201&version=KJV", "4", callbackPtr),
+            }, xml => Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", xml));
+        }
+
+        [Fact]
+        public void APageThatCannotBeHadGivesAnEmptyString()
+        {
+            Assert.Equal("", gateway.RetrieveVersesV4(baseURL, "/passage/?search=Genesis%201&version=NONE", "4"));
         }
     }
 }
