@@ -97,7 +97,7 @@ namespace BibleGatewayAccess
             {
                 if (xsltVersion == null)
                 {
-                    xsltVersion = new XslCompiledTransform();
+                    var transform = new XslCompiledTransform();
 
                     var resource = VelbeFen.Properties.Resources.GatewayVersionTransform;
                     // The stylesheet text comes from the resource as a string and is re-encoded as
@@ -105,9 +105,10 @@ namespace BibleGatewayAccess
                     MemoryStream outStream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
 
                     var reader = XmlReader.Create(outStream);
-                    xsltVersion.Load(reader);
+                    transform.Load(reader);
                     reader.Close();
                     outStream.Close();
+                    xsltVersion = transform;
                 }
 
                 return xsltVersion;
@@ -120,15 +121,16 @@ namespace BibleGatewayAccess
             {
                 if (xsltBookChapter == null)
                 {
-                    xsltBookChapter = new XslCompiledTransform();
+                    var transform = new XslCompiledTransform();
 
                     var resource = VelbeFen.Properties.Resources.GatewayChapterTransform;
                     MemoryStream outStream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
 
                     var reader = XmlReader.Create(outStream);
-                    xsltBookChapter.Load(reader);
+                    transform.Load(reader);
                     reader.Close();
                     outStream.Close();
+                    xsltBookChapter = transform;
                 }
 
                 return xsltBookChapter;
@@ -141,15 +143,16 @@ namespace BibleGatewayAccess
             {
                 if (xsltVerse == null)
                 {
-                    xsltVerse = new XslCompiledTransform();
+                    var transform = new XslCompiledTransform();
 
                     var resource = VelbeFen.Properties.Resources.GatewayVerseTransform;
                     MemoryStream outStream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
 
                     var reader = XmlReader.Create(outStream);
-                    xsltVerse.Load(reader);
+                    transform.Load(reader);
                     reader.Close();
                     outStream.Close();
+                    xsltVerse = transform;
                 }
 
                 return xsltVerse;
@@ -247,9 +250,18 @@ namespace BibleGatewayAccess
 
                     // Remove head element and replace with simple clean one
                     sb.Length = 0;
-                    // Substring(0, start - 1) also drops the character just before "<head>". A
-                    // page that begins exactly with "<head>" would make the length -1 and throw.
-                    sb.Append(html.Substring(0, start - 1));
+                    // When "<head>" directly follows a '>', that character is kept so the
+                    // preceding tag stays intact. Otherwise the single character before it is
+                    // dropped. A page that begins exactly with "<head>" would make the index -1
+                    // and throw.
+                    if (html.Substring(start - 1, 1).Equals(">"))
+                    {
+                        sb.Append(html.Substring(0, start));
+                    }
+                    else
+                    {
+                        sb.Append(html.Substring(0, start - 1));
+                    }
                     sb.Append("\n<head><meta charset='utf-8'><title>Bible Versions</title></head>");
                     sb.Append(html.Substring(end + end1Len));
                     html = sb.ToString();
@@ -299,9 +311,17 @@ namespace BibleGatewayAccess
                 {
                     // The closing tag is matched without regard to case, like the opening one. If
                     // there is no closing tag, end is -1 and the Substring lands inside the page.
+                    // A '>' just before the script is kept, as in the svg step below.
                     end = html.IndexOf("</script>", start, System.StringComparison.CurrentCultureIgnoreCase);
                     sb.Length = 0;
-                    sb.Append(html.Substring(0, start - 1));
+                    if (html.Substring(start - 1, 1).Equals(">"))
+                    {
+                        sb.Append(html.Substring(0, start));
+                    }
+                    else
+                    {
+                        sb.Append(html.Substring(0, start - 1));
+                    }
                     sb.Append(html.Substring(end + "</script>".Length));
                     html = sb.ToString();
 
@@ -506,7 +526,7 @@ namespace BibleGatewayAccess
                 }
 
                 // The cleaned XHTML, not the transformed XML, goes to the native callback. The
-                // callback is only set by the CB V4 methods and then stays set for later calls.
+                // callback is only set by the CB V4 methods, for the length of their call.
                 if (xmlRetrievedFcnPtr != null) xmlRetrievedFcnPtr(retPage);
                 return retPage;
             }
@@ -651,6 +671,7 @@ namespace BibleGatewayAccess
 
             // GetResult blocks the COM caller's thread until the download and cleanup finish.
             var html = GetHTMLPage(baseURL + infoURL, "RetrieveVersionsCB").GetAwaiter().GetResult(); ;
+            xmlRetrievedFcnPtr = null;
             var xTransform = VersionTransform;
 
             var retValue = TransformXMLPage(html, xTransform, "", "RetrieveVersionsCB");
@@ -699,6 +720,7 @@ namespace BibleGatewayAccess
             xmlRetrievedFcnPtr = (NativeXMLRetrievedCallback)Marshal.GetDelegateForFunctionPointer(new IntPtr(callbackPtr), typeof(NativeXMLRetrievedCallback));
 
             var html = GetHTMLPage(baseURL + versionURL, "RetrieveBookChapterListCB").GetAwaiter().GetResult(); ;
+            xmlRetrievedFcnPtr = null;
             var xTransform = BookChapterTransform;
 
             var retValue = TransformXMLPage(html, xTransform, "", "RetrieveBookChapterListCB");
@@ -739,6 +761,7 @@ namespace BibleGatewayAccess
             xmlRetrievedFcnPtr = (NativeXMLRetrievedCallback)Marshal.GetDelegateForFunctionPointer(new IntPtr(callbackPtr), typeof(NativeXMLRetrievedCallback));
 
             var html = GetHTMLPage(baseURL + chapterURL, "RetrieveVersesCB").GetAwaiter().GetResult(); ;
+            xmlRetrievedFcnPtr = null;
             var xTransform = VerseTransform;
 
             var retValue = TransformXMLPage(html, xTransform, "", "RetrieveVersesCB");

@@ -77,8 +77,7 @@ ICON = ('<svg class="icon" aria-hidden="true" viewBox="0 0 24 24">'
 def page(title, content):
     """Wraps a page's own content in the site's head, header, nav and footer."""
     return f"""<!DOCTYPE html>
-<html lang="en">
-<head>
+<html lang="en"><head>
 <meta charset="utf-8">
 <meta name="viewport" content="width=device-width, initial-scale=1">
 <title>{html.escape(title)} - Bible Gateway</title>
@@ -134,7 +133,7 @@ def versions_page():
   <td class="version-icons"><a href="/audio/{abbreviation}/" title="audio">{ICON.format("audio")}</a></td>
 </tr>""")
     body = "\n".join(rows)
-    return page("Bible Versions", f"""<h1 class="page-title">Available versions of the Bible</h1>
+    return page("Bible Versions", f"""<h1 class="page-title">Available versions of the Bible</h1><script>track("versions");</script>
 <table class="info-table">
 {body}
 </table>""")

@@ -19,7 +19,7 @@ namespace VelbeFen.Tests
     [Collection("Gateway site")]
     public class BibleGatewayAccessTests
     {
-        // The library keeps the last callback for later calls, so it lives as long as the tests.
+        // The callback and the jump to it live as long as the tests, as a native function would.
         private static readonly List<string> calledBack = new List<string>();
         private static readonly NativeXMLRetrievedCallback callback = page => calledBack.Add(page);
         private static readonly int callbackPtr = NativeCallback.Address(callback);
