@@ -209,7 +209,6 @@ namespace BibleGatewayAccess
             string retPage = "";
             try
             {
-                var encodingClass = new UTF8Encoding();
                 StringBuilder sb = new StringBuilder();
 
                 // These are process-wide ServicePointManager settings, so they affect every other
@@ -218,7 +217,6 @@ namespace BibleGatewayAccess
                 System.Net.ServicePointManager.ServerCertificateValidationCallback += ValidateServerCertificate;
 
                 string html = await httpClient.GetStringAsync(webpageURL);
-                string startText = "";
 
                 html = ReplaceEx(html, "<flush-right/>", "");
                 html = ReplaceEx(html, "<c2>", "");
@@ -397,7 +395,7 @@ namespace BibleGatewayAccess
                 // Each opening versenum tag, up to its first '>', becomes a sup element. Its
                 // number is taken from the first "[...]" found after the tag start. Only the
                 // opening tag is replaced.
-                startText = "<versenum";
+                string startText = "<versenum";
                 start = html.IndexOf(startText);
                 int lastEnd = 0;
                 // When no brackets are found, the previous verse number is reused, starting from
@@ -670,12 +668,10 @@ namespace BibleGatewayAccess
             }
 
             // GetResult blocks the COM caller's thread until the download and cleanup finish.
-            var html = GetHTMLPage(baseURL + infoURL, "RetrieveVersionsCB").GetAwaiter().GetResult(); ;
+            var html = GetHTMLPage(baseURL + infoURL, "RetrieveVersionsCB").GetAwaiter().GetResult();
             xmlRetrievedFcnPtr = null;
-            var xTransform = VersionTransform;
 
-            var retValue = TransformXMLPage(html, xTransform, "", "RetrieveVersionsCB");
-            return retValue;
+            return TransformXMLPage(html, VersionTransform, "", "RetrieveVersionsCB");
         }
 
 
@@ -696,14 +692,12 @@ namespace BibleGatewayAccess
                 w.Close();
             }
 
-            var html = GetHTMLPage(baseURL + infoURL, "RetrieveVersions").GetAwaiter().GetResult(); ;
+            var html = GetHTMLPage(baseURL + infoURL, "RetrieveVersions").GetAwaiter().GetResult();
             // The XPath is passed along, but TransformXMLPage does not read it, so the stylesheet
             // alone decides what is selected.
             var baseDirectory = "/ns0:html/ns0:body/ns0:div[6]/ns0:table[1]/ns0:tr";
-            var xTransform = VersionTransform;
 
-            var retValue = TransformXMLPage(html, xTransform, baseDirectory, "RetrieveVersions");
-            return retValue;
+            return TransformXMLPage(html, VersionTransform, baseDirectory, "RetrieveVersions");
 
         }
 
@@ -719,12 +713,10 @@ namespace BibleGatewayAccess
         {
             xmlRetrievedFcnPtr = (NativeXMLRetrievedCallback)Marshal.GetDelegateForFunctionPointer(new IntPtr(callbackPtr), typeof(NativeXMLRetrievedCallback));
 
-            var html = GetHTMLPage(baseURL + versionURL, "RetrieveBookChapterListCB").GetAwaiter().GetResult(); ;
+            var html = GetHTMLPage(baseURL + versionURL, "RetrieveBookChapterListCB").GetAwaiter().GetResult();
             xmlRetrievedFcnPtr = null;
-            var xTransform = BookChapterTransform;
 
-            var retValue = TransformXMLPage(html, xTransform, "", "RetrieveBookChapterListCB");
-            return retValue;
+            return TransformXMLPage(html, BookChapterTransform, "", "RetrieveBookChapterListCB");
 
         }
 
@@ -738,12 +730,10 @@ namespace BibleGatewayAccess
         [ComVisible(true)]
         public string RetrieveBookChapterListV4(string baseURL, string versionURL, string appVersion)
         {
-            var html = GetHTMLPage(baseURL + versionURL, "RetrieveBookChapterList").GetAwaiter().GetResult(); ;
+            var html = GetHTMLPage(baseURL + versionURL, "RetrieveBookChapterList").GetAwaiter().GetResult();
             var baseDirectory = "/ns0:html/ns0:body/ns0:div[6]/ns0:div[1]/ns0:div[3]/ns0:div[2]";
-            var xTransform = BookChapterTransform;
 
-            var retValue = TransformXMLPage(html, xTransform, baseDirectory, "RetrieveBookChapterList");
-            return retValue;
+            return TransformXMLPage(html, BookChapterTransform, baseDirectory, "RetrieveBookChapterList");
 
         }
 
@@ -760,12 +750,10 @@ namespace BibleGatewayAccess
         {
             xmlRetrievedFcnPtr = (NativeXMLRetrievedCallback)Marshal.GetDelegateForFunctionPointer(new IntPtr(callbackPtr), typeof(NativeXMLRetrievedCallback));
 
-            var html = GetHTMLPage(baseURL + chapterURL, "RetrieveVersesCB").GetAwaiter().GetResult(); ;
+            var html = GetHTMLPage(baseURL + chapterURL, "RetrieveVersesCB").GetAwaiter().GetResult();
             xmlRetrievedFcnPtr = null;
-            var xTransform = VerseTransform;
 
-            var retValue = TransformXMLPage(html, xTransform, "", "RetrieveVersesCB");
-            return retValue;
+            return TransformXMLPage(html, VerseTransform, "", "RetrieveVersesCB");
         }
 
         [ComVisible(true)]
@@ -778,13 +766,11 @@ namespace BibleGatewayAccess
         [ComVisible(true)]
         public string RetrieveVersesV4(string baseURL, string chapterURL, string appVersion)
         {
-            var html = GetHTMLPage(baseURL + chapterURL, "RetrieveVerses").GetAwaiter().GetResult(); ;
+            var html = GetHTMLPage(baseURL + chapterURL, "RetrieveVerses").GetAwaiter().GetResult();
             var baseDirectory = "/ns0:html/ns0:body[1]/ns0:div[6]/ns0:div[1]/ns0:div[1]/ns0:div[1]/ns0:div[1]/ns0:div[1]/ns0:div[4]/ns0:table[1]/ns0:tr[1]/ns0:td[1]/ns0:div[2]/ns0:div[1]";
-            var xTransform = VerseTransform;
 
             // The method name names the debug dump files, as it does for GetHTMLPage above.
-            var retValue = TransformXMLPage(html, xTransform, baseDirectory, "RetrieveVerses");
-            return retValue;
+            return TransformXMLPage(html, VerseTransform, baseDirectory, "RetrieveVerses");
         }
 
         /// <summary>
