@@ -102,12 +102,12 @@ namespace BibleGatewayAccess
                     var resource = VelbeFen.Properties.Resources.GatewayVersionTransform;
                     // The stylesheet text comes from the resource as a string and is re-encoded as
                     // UTF-8 bytes so XmlReader can load it from a stream.
-                    MemoryStream outStream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
+                    MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
 
-                    var reader = XmlReader.Create(outStream);
+                    var reader = XmlReader.Create(stream);
                     transform.Load(reader);
                     reader.Close();
-                    outStream.Close();
+                    stream.Close();
                     xsltVersion = transform;
                 }
 
@@ -124,12 +124,12 @@ namespace BibleGatewayAccess
                     var transform = new XslCompiledTransform();
 
                     var resource = VelbeFen.Properties.Resources.GatewayChapterTransform;
-                    MemoryStream outStream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
+                    MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
 
-                    var reader = XmlReader.Create(outStream);
+                    var reader = XmlReader.Create(stream);
                     transform.Load(reader);
                     reader.Close();
-                    outStream.Close();
+                    stream.Close();
                     xsltBookChapter = transform;
                 }
 
@@ -146,12 +146,12 @@ namespace BibleGatewayAccess
                     var transform = new XslCompiledTransform();
 
                     var resource = VelbeFen.Properties.Resources.GatewayVerseTransform;
-                    MemoryStream outStream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
+                    MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(resource));
 
-                    var reader = XmlReader.Create(outStream);
+                    var reader = XmlReader.Create(stream);
                     transform.Load(reader);
                     reader.Close();
-                    outStream.Close();
+                    stream.Close();
                     xsltVerse = transform;
                 }
 
@@ -236,14 +236,14 @@ namespace BibleGatewayAccess
                 if (start >= 0)
                 {
                     end = html.IndexOf("</head>", start);
-                    int end1Len = "</head>".Length;
+                    int endLength = "</head>".Length;
 
                     // If there is no closing head tag, everything up to "<body" is discarded
                     // instead, and none of that marker's length is skipped.
                     if (end < 0)
                     {
                         end = html.IndexOf("<body", start);
-                        end1Len = 0;
+                        endLength = 0;
                     }
 
                     // Remove head element and replace with simple clean one
@@ -261,7 +261,7 @@ namespace BibleGatewayAccess
                         sb.Append(html.Substring(0, start - 1));
                     }
                     sb.Append("\n<head><meta charset='utf-8'><title>Bible Versions</title></head>");
-                    sb.Append(html.Substring(end + end1Len));
+                    sb.Append(html.Substring(end + endLength));
                     html = sb.ToString();
                 }
 
@@ -552,7 +552,7 @@ namespace BibleGatewayAccess
             MemoryStream stream = null;
             XmlReader reader = null;
             XmlWriter writer = null;
-            MemoryStream stream1 = new MemoryStream();
+            MemoryStream resultStream = new MemoryStream();
 
             try
             {
@@ -561,27 +561,27 @@ namespace BibleGatewayAccess
                 // such as the DTD named in Tidy's DOCTYPE.
                 reader = new XmlTextReader(stream) { XmlResolver = null };
 
-                writer = XmlWriter.Create(stream1);
+                writer = XmlWriter.Create(resultStream);
                 xTransform.Transform(reader, null, writer);
 
-                stream1.Position = 0;
+                resultStream.Position = 0;
 
                 // Return Final XML of page
-                var html = new StreamReader(stream1).ReadToEnd();
+                var xml = new StreamReader(resultStream).ReadToEnd();
                 // Encoded carriage returns become spaces and encoded line feeds are dropped. After
                 // that, the placeholder tokens #dCRLF and #dTab written by the stylesheets become
                 // real CRLF and tab characters.
-                html = html.Replace("&#xD;", " ").Replace("&#xA;", "");
-                html = html.Replace("#dCRLF", "\r\n");
-                html = html.Replace("#dTab", "\t");
+                xml = xml.Replace("&#xD;", " ").Replace("&#xA;", "");
+                xml = xml.Replace("#dCRLF", "\r\n");
+                xml = xml.Replace("#dTab", "\t");
                 if (debugMode)
                 {
                     StreamWriter w = new StreamWriter(methodName + "Output.xml");
-                    w.Write(html);
+                    w.Write(xml);
                     w.Close();
                 }
 
-                return html;
+                return xml;
 
             }
             catch (Exception ex)
@@ -612,10 +612,10 @@ namespace BibleGatewayAccess
                 {
                     writer.Close();
                 }
-                if (stream1 != null)
+                if (resultStream != null)
                 {
-                    stream1.Close();
-                    stream1.Dispose();
+                    resultStream.Close();
+                    resultStream.Dispose();
                 }
             }
         }
